@@ -1,0 +1,7 @@
+namespace LastSharp.Audio {
+    public enum AudioSettings {
+        NONE,
+        IRRKLANG,
+        DIRECTX
+    }
+}

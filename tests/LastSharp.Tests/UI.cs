@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using LastSharp.Classes.Static;
+using LastSharp.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LastSharp.Tests {
+    /// <summary>
+    /// Starts the program as its users do, works its windows on their thread and answers its
+    /// message boxes.
+    /// </summary>
+    public static class UI {
+        private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        /// <summary>Texts of the message boxes shown, in order.</summary>
+        public static readonly List<String> Messages = new List<String>();
+        /// <summary>What the next message boxes are answered.</summary>
+        public static DialogResult Answer = DialogResult.OK;
+
+        public static String Dir {
+            get { return Application.StartupPath + "/"; }
+        }
+
+        private static Thread program;
+
+        [DllImport("__Internal")]
+        private static extern int mono_runtime_set_main_args(int argc, String[] argv);
+
+        /// <summary>
+        /// The program finds its folder from the path it was started with; it is pointed at
+        /// this folder, where the build put it, instead of the test host's.
+        /// </summary>
+        static UI() {
+            mono_runtime_set_main_args(1, new[] {Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LastSharp.exe")});
+            new Thread(AnswerMessageBoxes) {IsBackground = true}.Start();
+        }
+
+        private static void AnswerMessageBoxes() {
+            var text = typeof(MessageBox).GetNestedType("MessageBoxForm", All).GetField("msgbox_text", All);
+            var answered = new HashSet<Form>();
+
+            while (true) {
+                Thread.Sleep(100);
+                try {
+                    foreach (var f in Application.OpenForms.Cast<Form>().ToArray()) {
+                        if (f.GetType().Name != "MessageBoxForm" || !f.IsHandleCreated || !answered.Add(f)) continue;
+                        lock (Messages) Messages.Add((String) text.GetValue(f));
+                        f.BeginInvoke(new Action(() => f.DialogResult = Answer));
+                    }
+                } catch (InvalidOperationException) {}
+            }
+        }
+
+        public static Boolean Shown(String part) {
+            lock (Messages) return Messages.Any(m => m.Contains(part));
+        }
+
+        /// <summary>
+        /// Empties the program's folders, puts the settings back to their defaults and writes a
+        /// settings file with the given name/value pairs (no update check unless given).
+        /// </summary>
+        public static void Fresh(String file, params String[] pairs) {
+            foreach (var d in new[] {"settings", ".lib", "music", "filters"}) {
+                if (Directory.Exists(Dir + d)) Directory.Delete(Dir + d, true);
+            }
+
+            typeof(GlobalSettings).TypeInitializer.Invoke(null, null);
+            LastSharpForm.GettingPlaylist = LastSharpForm.Downloading = false;
+            typeof(LastSharpForm).GetField("ti", All).SetValue(null, true);
+            lock (Messages) Messages.Clear();
+            Answer = DialogResult.OK;
+
+            var values = new List<String> {"CheckForUpdate", "False"};
+            values.AddRange(pairs);
+            Directory.CreateDirectory(Dir + "settings");
+            new XElement("settings", Enumerable.Range(0, values.Count / 2).Select(i => new XElement(values[2 * i], values[2 * i + 1]))).Save(Dir + "settings/" + file);
+        }
+
+        /// <summary>Runs Program.Main with the arguments and returns the main window once shown.</summary>
+        public static LastSharpForm Start(params String[] args) {
+            LastSharpForm form = null;
+            program = new Thread(() => typeof(LastSharpForm).Assembly.EntryPoint.Invoke(null, new object[] {args}));
+            program.SetApartmentState(ApartmentState.STA);
+            program.IsBackground = true;
+            program.Start();
+            WaitFor(() => (form = Application.OpenForms.OfType<LastSharpForm>().FirstOrDefault(f => !f.IsDisposed)) != null && form.IsHandleCreated && On(form, () => form.Visible));
+            return form;
+        }
+
+        /// <summary>Closes the main window, answering its question with Yes, and waits for the program's end.</summary>
+        public static void Close(Form form) {
+            Answer = DialogResult.Yes;
+            form.BeginInvoke(new Action(form.Close));
+            Assert.True(program.Join(30000), "the program did not end");
+        }
+
+        public static void WaitFor(Func<Boolean> condition, int ms = 30000) {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            while (!condition()) {
+                if (DateTime.Now > end) throw new TimeoutException("waited in vain");
+                Thread.Sleep(50);
+            }
+        }
+
+        public static T On<T>(Control control, Func<T> f) {
+            return (T) control.Invoke(f);
+        }
+
+        public static void On(Control control, Action a) {
+            control.Invoke(a);
+        }
+
+        /// <summary>A private field of the object (or of the type, for a static field).</summary>
+        public static T Get<T>(object o, String field) {
+            var type = o as Type ?? o.GetType();
+            return (T) type.GetField(field, All).GetValue(o is Type ? null : o);
+        }
+
+        /// <summary>Calls a private method on the window's thread.</summary>
+        public static object Call(Control ui, object o, String method, params object[] args) {
+            var m = o.GetType().GetMethods(All).First(x => x.Name == method && x.GetParameters().Length == args.Length);
+            return ui.Invoke(new Func<object>(() => m.Invoke(o, args)));
+        }
+
+        /// <summary>
+        /// Clicks the named button or menu item of the window, without waiting, as a dialog it
+        /// opens would keep the click from ending; later calls on the window run after it.
+        /// </summary>
+        public static void Click(Control ui, object o, String name) {
+            var c = Get<object>(o, name);
+            ui.BeginInvoke(new Action(() => {
+                if (c is Button) ((Button) c).PerformClick();
+                else ((ToolStripItem) c).PerformClick();
+            }));
+        }
+    }
+}

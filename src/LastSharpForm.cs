@@ -962,9 +962,7 @@ namespace LastSharp.Forms {
             try {
                 if (x == null) {
                     x = () => {
-                        // 100 % shows as an empty bar, because of the modulo, while the label
-                        // still reads "100 %".
-                        pbDownload.Value = percentage % 100;
+                        pbDownload.Value = percentage;
                         lblPercent.Text = percentage + " %";
                     };
                 }

@@ -1,0 +1,62 @@
+using System;
+using System.Collections;
+using System.IO;
+using LastUtility.Classes;
+using Xunit;
+
+namespace LastSharp.Tests {
+    public class FilterTests {
+        /// <summary>A complex filter with the prefixes the main window gives it.</summary>
+        private static Boolean Match(String filter, String artist, String title, String duration) {
+            var f = new ComplexFilter(filter);
+            f.Modifiers.Add("alb", "Album");
+            f.Modifiers.Add("art", "Artist");
+            f.Modifiers.Add("t", "Title");
+            f.Modifiers.Add("dur", "<-Duration");
+            f.Modifiers.Add("gdur", ">-Duration");
+            f.Modifiers.Add("default", "Artist");
+            return f.Match(new Hashtable {["Artist"] = artist, ["Album"] = "gold", ["Title"] = title, ["<-Duration"] = duration, [">-Duration"] = duration});
+        }
+
+        [Fact]
+        public void PrefixesChooseTheComparedValue() {
+            Assert.True(Match("t:water", "abba", "waterloo", "2:45"));
+            Assert.False(Match("t:abba", "abba", "waterloo", "2:45"));
+            Assert.True(Match("ABB", "abba", "waterloo", "2:45"));
+            Assert.True(Match("alb:gol", "abba", "waterloo", "2:45"));
+            Assert.True(Match("", "abba", "waterloo", "2:45"));
+        }
+
+        [Fact]
+        public void DurationsCompareBothWays() {
+            Assert.True(Match("dur:3:00", "abba", "waterloo", "2:45"));
+            Assert.False(Match("dur:2:30", "abba", "waterloo", "2:45"));
+            Assert.True(Match("gdur:2:30", "abba", "waterloo", "2:45"));
+            Assert.False(Match("gdur:3:00", "abba", "waterloo", "2:45"));
+        }
+
+        [Fact]
+        public void TermsOnOneKeyAreAlternativesOnDifferentKeysConditions() {
+            Assert.True(Match("queen, abba", "abba", "waterloo", "2:45"));
+            Assert.False(Match("queen, t:water", "abba", "waterloo", "2:45"));
+            Assert.True(Match("queen, abba, t:water", "abba", "waterloo", "2:45"));
+            Assert.False(Match("abba, t:sos", "abba", "waterloo", "2:45"));
+        }
+
+        [Fact]
+        public void FileSectionsFallBackToDefaultThenToEmpty() {
+            var file = Path.GetTempFileName();
+            File.WriteAllLines(file, new[] {"[tag=Rock]", "queen", "[default]", "abba"});
+
+            Assert.Equal("queen", ComplexFilter.FromFile(file, "tag=rock").ToString());
+            Assert.Equal("abba", ComplexFilter.FromFile(file, "artist=abba").ToString());
+
+            File.WriteAllLines(file, new[] {"[tag=rock]", "queen, t:bohemian"});
+            Assert.Equal("abba", ComplexFilter.FromFile(file, "tag=pop").ToString());
+            ComplexFilter.LoadFilterFile(file, true);
+            Assert.Equal("", ComplexFilter.FromFile(file, "tag=pop").ToString());
+            Assert.Equal("queen, t:bohemian", ComplexFilter.FromFile(file, "tag=rock").ToString());
+            File.Delete(file);
+        }
+    }
+}

@@ -1,16 +1,80 @@
 using System;
+using IrrKlang;
 
 namespace LastSharp.Audio {
-    public class IrrKlangAudioPlayer : IAudioPlayer {
+    /// <summary>
+    /// Plays through irrKlang's engine; web addresses are opened by StreamFileFactory. Every stop
+    /// of a sound is reported, finished only when it played to its end.
+    /// </summary>
+    public class IrrKlangAudioPlayer : IAudioPlayer, ISoundStopEventReceiver {
+        private class IrrKlangTrack : IAudioTrack {
+            public ISound Sound;
+            public bool IsFinished { get { return Sound.Finished; } }
+            public bool IsPaused { get { return Sound.Paused && !Sound.Finished; } }
+            public int Position { get { return (int)Sound.PlayPosition; } }
+        }
+
+        private ISoundEngine engine = new ISoundEngine();
+        private IrrKlangTrack current = null;
+
         public event IAudioPlayerEndingHandler OnAudioPlayerEnding;
-        public bool IsPlaying { get { throw new NotImplementedException(); } }
-        public IAudioTrack CurrentTrack { get { throw new NotImplementedException(); } }
-        public void Play(String file) { throw new NotImplementedException(); }
-        public void Stop() { throw new NotImplementedException(); }
-        public void StopAll() { throw new NotImplementedException(); }
-        public void Pause() { throw new NotImplementedException(); }
-        public void Resume() { throw new NotImplementedException(); }
-        public void Volume(double volume) { throw new NotImplementedException(); }
-        public void SetPosition(int ms) { throw new NotImplementedException(); }
+
+        public IrrKlangAudioPlayer() {
+            engine.AddFileFactory(new StreamFileFactory());
+        }
+
+        public bool IsPlaying {
+            get { return current != null && !current.Sound.Finished && !current.Sound.Paused; }
+        }
+
+        public IAudioTrack CurrentTrack {
+            get { return current; }
+        }
+
+        public void Play(String file) {
+            ISound sound = engine.Play2D(file);
+            if (sound != null) {
+                current = new IrrKlangTrack { Sound = sound };
+                sound.setSoundStopEventReceiver(this, current);
+            }
+        }
+
+        public void OnSoundStopped(ISound sound, StopEventCause reason, object userData) {
+            if (OnAudioPlayerEnding != null) {
+                OnAudioPlayerEnding((IAudioTrack)userData, reason == StopEventCause.SoundFinishedPlaying);
+            }
+        }
+
+        public void Stop() {
+            if (current != null) {
+                current.Sound.Stop();
+            }
+        }
+
+        public void StopAll() {
+            engine.StopAllSounds();
+        }
+
+        public void Pause() {
+            if (current != null) {
+                current.Sound.Paused = true;
+            }
+        }
+
+        public void Resume() {
+            if (current != null) {
+                current.Sound.Paused = false;
+            }
+        }
+
+        public void Volume(double volume) {
+            engine.SoundVolume = (float)volume;
+        }
+
+        public void SetPosition(int ms) {
+            if (current != null) {
+                current.Sound.PlayPosition = (uint)ms;
+            }
+        }
     }
 }

@@ -1028,9 +1028,9 @@ namespace LastSharp.Forms {
                         btNext.Enabled = false;
                     }
                     else {
-                        // This branch lowers CurrentTrackPos whenever a track is playing and was
-                        // not the one dragged.
-                        if (this.CurrentTrackPos >= 0) {
+                        // Only a track dragged from above the current one lowers CurrentTrackPos;
+                        // one from below it leaves the current track in its slot.
+                        if (this.DragStartPos < this.CurrentTrackPos) {
                             this.CurrentTrackPos--;
                             btNext.Enabled = true;
                             btPrevious.Enabled = !(this.CurrentTrackPos == 0);

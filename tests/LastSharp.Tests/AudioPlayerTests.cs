@@ -105,8 +105,10 @@ namespace LastSharp.Tests {
 
         private String[] Titles {
             get {
-                var tracks = UI.On(player, () => Get<IPlaylist<ILastFMTrack>>("Tracks"));
-                return Enumerable.Range(0, tracks.Length).Select(i => tracks.Get(i).Title).ToArray();
+                return UI.On(player, () => {
+                    var tracks = Get<IPlaylist<ILastFMTrack>>("Tracks");
+                    return Enumerable.Range(0, tracks.Length).Select(i => tracks.Get(i).Title).ToArray();
+                });
             }
         }
 
@@ -336,7 +338,8 @@ namespace LastSharp.Tests {
             Mouse(list, row(3), row(0));
             UI.WaitFor(() => Titles.SequenceEqual(new[] {"c", "b", "d", "a"}));
             Assert.Equal("b", Current);
-            Assert.Equal(Titles.Select(t => "Artist - " + t + " (0:29)"), Rows);
+            // The dragged row's copy is dropped, then the row itself removed.
+            UI.WaitFor(() => Rows.SequenceEqual(Titles.Select(t => "Artist - " + t + " (0:29)")));
             UI.Close(form);
         }
 

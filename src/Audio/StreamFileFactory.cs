@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using IrrKlang;
 using LastUtility.Static;
 
@@ -17,11 +16,7 @@ namespace LastSharp.Audio {
             if (!filename.StartsWith("http://") && !filename.StartsWith("https://")) {
                 return null;
             }
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(filename);
-            if (Utilities.ConnectionSettings != null) {
-                Utilities.ConnectionSettings.ApplySettings(request, true);
-            }
-            Stream stream = request.GetResponse().GetResponseStream();
+            Stream stream = Utilities.CreateRequest(filename, true).GetResponse().GetResponseStream();
             lock (Streams) Streams.Add(stream);
             return stream;
         }

@@ -71,11 +71,9 @@ namespace LastSharp.Tests {
             return path;
         }
 
-        /// <summary>Starts the program and waits for the end of the main window's Load.</summary>
         private void Launch() {
             GlobalSettings.Mono = false;
             form = UI.Start();
-            UI.WaitFor(() => UI.On(form, () => form.Text) != "LastSharp");
             player = UI.Get<AudioPlayer>(form, "AudioPlayer");
             GlobalSettings.LastFM = session;
         }
@@ -124,7 +122,10 @@ namespace LastSharp.Tests {
         private static void Mouse(Control control, Point down, Point up) {
             var from = UI.On(control, () => control.PointToScreen(down));
             var to = UI.On(control, () => control.PointToScreen(up));
+            Thread.Sleep(300);
             XTestFakeMotionEvent(Display, 0, from.X, from.Y, 0);
+            XFlush(Display);
+            Thread.Sleep(100);
             XTestFakeButtonEvent(Display, 1, true, 0);
             for (var step = 1; step <= 5; step++) {
                 XFlush(Display);

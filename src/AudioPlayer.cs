@@ -406,7 +406,7 @@ namespace LastSharp.Forms {
         }
 
         public void OnShown(object sender, EventArgs e) {
-            if (!AudioPlayerWorking) {
+            if (PlayerEngine is DummyAudioPlayer) {
                 MessageBox.Show(LanguageManager.M("AudioPlayerNotWorking"), LanguageManager.M("AudioPlayer"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
         }

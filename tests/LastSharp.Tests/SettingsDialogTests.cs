@@ -11,16 +11,20 @@ using Xunit;
 
 namespace LastSharp.Tests {
     public class SettingsDialogTests {
-        /// <summary>Clicks "Erweiterte Einstellungen..." and returns the dialog once shown.</summary>
+        /// <summary>Clicks "Erweiterte Einstellungen..." and returns the dialog once its loop runs.</summary>
         private static Settings Open(LastSharpForm form) {
             UI.Click(form, form, "btFurther");
-            UI.WaitFor(() => Application.OpenForms.OfType<Settings>().Any(d => d.IsHandleCreated && !d.IsDisposed));
+            UI.WaitFor(() => Application.OpenForms.OfType<Settings>().Any(d => d.Modal));
             return Application.OpenForms.OfType<Settings>().First();
         }
 
+        /// <summary>
+        /// Clicks OK or Abbrechen and waits for the end of the dialog's loop, which would
+        /// otherwise take the next calls meant for the main window.
+        /// </summary>
         private static void Press(Settings dialog, String button) {
             UI.Click(dialog, dialog, button);
-            UI.WaitFor(() => !Application.OpenForms.OfType<Settings>().Any());
+            UI.WaitFor(() => !dialog.Modal);
         }
 
         [Fact]
@@ -66,7 +70,7 @@ namespace LastSharp.Tests {
             UI.Close(form);
 
             form = UI.Start();
-            UI.WaitFor(() => UI.On(form, () => UI.Get<Button>(form, "btConnect").Text) == "Connect");
+            Assert.Equal("Connect", UI.On(form, () => UI.Get<Button>(form, "btConnect").Text));
             UI.Close(form);
         }
 
@@ -76,16 +80,16 @@ namespace LastSharp.Tests {
             File.WriteAllText(UI.Dir + "settings/other.xml", "<settings />");
             var form = UI.Start();
 
-            Func<String[]> items = () => UI.On(form, () => UI.Get<ToolStripMenuItem>(form, "miNewLastSharp").DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
-            UI.WaitFor(() => items().Contains("other.xml"));
-            Assert.DoesNotContain("settings.xml", items());
+            var items = UI.On(form, () => UI.Get<ToolStripMenuItem>(form, "miNewLastSharp").DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
+            Assert.Contains("other.xml", items);
+            Assert.DoesNotContain("settings.xml", items);
 
             var name = UI.Get<ToolStripTextBox>(form, "txtSettingsName");
             UI.On(form, () => name.Text = "second");
             UI.Call(form, form, "txtSettingsName_KeyDown", name, new KeyEventArgs(Keys.Return));
 
             Process started = null;
-            UI.WaitFor(() => (started = Process.GetProcesses().FirstOrDefault(p => CommandLine(p).EndsWith("LastSharp.exe /s second.xml"))) != null);
+            UI.WaitFor(() => (started = Process.GetProcesses().FirstOrDefault(p => CommandLine(p).Contains(UI.Dir) && CommandLine(p).EndsWith("LastSharp.exe /s second.xml"))) != null);
             started.Kill();
             UI.Close(form);
         }

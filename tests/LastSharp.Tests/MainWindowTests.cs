@@ -35,6 +35,7 @@ namespace LastSharp.Tests {
             var about = Application.OpenForms.OfType<About>().First();
             Assert.Contains(GlobalSettings.LastSharpVersion, UI.On(about, () => UI.Get<Label>(about, "lblVersion").Text));
             UI.On(about, about.Close);
+            UI.WaitFor(() => !about.Modal);
 
             UI.On(form, () => UI.Get<CheckBox>(form, "cbAuto").Checked = false);
             UI.On(form, () => UI.Get<CheckBox>(form, "cbScrobble").Checked = true);

@@ -85,14 +85,17 @@ namespace LastSharp.Tests {
             new XElement("settings", Enumerable.Range(0, values.Count / 2).Select(i => new XElement(values[2 * i], values[2 * i + 1]))).Save(Dir + "settings/" + file);
         }
 
-        /// <summary>Runs Program.Main with the arguments and returns the main window once shown.</summary>
+        /// <summary>
+        /// Runs Program.Main with the arguments and returns the main window once its Load has
+        /// run (Mono shows it as visible while Load still runs).
+        /// </summary>
         public static LastSharpForm Start(params String[] args) {
             LastSharpForm form = null;
             program = new Thread(() => typeof(LastSharpForm).Assembly.EntryPoint.Invoke(null, new object[] {args}));
             program.SetApartmentState(ApartmentState.STA);
             program.IsBackground = true;
             program.Start();
-            WaitFor(() => (form = Application.OpenForms.OfType<LastSharpForm>().FirstOrDefault(f => !f.IsDisposed)) != null && form.IsHandleCreated && On(form, () => form.Visible));
+            WaitFor(() => (form = Application.OpenForms.OfType<LastSharpForm>().FirstOrDefault(f => !f.IsDisposed)) != null && (Boolean) typeof(Form).GetField("is_loaded", All).GetValue(form));
             return form;
         }
 

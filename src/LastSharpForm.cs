@@ -1484,8 +1484,8 @@ namespace LastSharp.Forms {
                     UserPlaylists.Add(playlist.Key);
                 }
 
-                // This throws on an empty but non-null playlist list.
-                cbbPlaylists.SelectedIndex = 0;
+                // A user without playlists leaves the list empty.
+                if (cbbPlaylists.Items.Count > 0) cbbPlaylists.SelectedIndex = 0;
             }
 
             username.Enabled = password.Enabled = false;
@@ -1516,8 +1516,11 @@ namespace LastSharp.Forms {
 
             username.Enabled = password.Enabled = true;
             gbTuneIn.Enabled = false;
-            AudioPlayer.Stop();
-            AudioPlayer.Hide();
+            // No audio player exists under Mono.
+            if (AudioPlayer != null) {
+                AudioPlayer.Stop();
+                AudioPlayer.Hide();
+            }
             btAudioPlayer.Enabled = false;
             btConnect.Text = LanguageManager.M("Verbinden");
         }
@@ -1564,9 +1567,9 @@ namespace LastSharp.Forms {
             ti = !ti;
 
             ThreadSafe.Enable(btConnect, ti);
-            // The station box is active only for the tag, similar-artist and recommendation
-            // stations. The tune-in button needs at least one playlist when index 2 is chosen.
-            ThreadSafe.Enable(station, ti && (ThreadSafe.Index(cbbTuneIn) <= 1 || ThreadSafe.Index(cbbTuneIn) == 6));
+            // The station box is active only for the tag, similar-artist and my-tags stations.
+            // The tune-in button needs at least one playlist when index 2 is chosen.
+            ThreadSafe.Enable(station, ti && (ThreadSafe.Index(cbbTuneIn) <= 1 || ThreadSafe.Index(cbbTuneIn) == 7));
             ThreadSafe.Enable(btTuneIn, ti && (ThreadSafe.Index(cbbTuneIn) != 2 || UserPlaylists.Count != 0));
             ThreadSafe.Enable(cbbTuneIn, ti);
             ThreadSafe.Enable(cbbPlaylists, ti && UserPlaylists.Count > 0);
@@ -1582,10 +1585,10 @@ namespace LastSharp.Forms {
 
         private void opTuneIn() {
             // Tuning in is refused while a fetch is running, when a tag, similar-artist or
-            // recommendation station has no station text, and when a playlist station has no
+            // my-tags station has no station text, and when a playlist station has no
             // playlists outside Mono.
             if (GettingPlaylist ||
-                ((ThreadSafe.Index(cbbTuneIn) <= 1 || ThreadSafe.Index(cbbTuneIn) == 6) && ThreadSafe.Text(station) == "") ||
+                ((ThreadSafe.Index(cbbTuneIn) <= 1 || ThreadSafe.Index(cbbTuneIn) == 7) && ThreadSafe.Text(station) == "") ||
                 (!GlobalSettings.Mono && ThreadSafe.Index(cbbTuneIn) == 2 && UserPlaylists.Count == 0)) {
                 return;
             }

@@ -31,6 +31,8 @@ namespace LastSharp.Tests {
         }
 
         private static Thread program;
+        /// <summary>A control on the program's thread, to post its end to.</summary>
+        private static Control waker;
 
         [DllImport("__Internal")]
         private static extern int mono_runtime_set_main_args(int argc, String[] argv);
@@ -92,7 +94,12 @@ namespace LastSharp.Tests {
             program.SetApartmentState(ApartmentState.STA);
             program.IsBackground = true;
             program.Start();
-            WaitFor(() => (form = Application.OpenForms.OfType<LastSharpForm>().FirstOrDefault(f => !f.IsDisposed)) != null && form.IsHandleCreated && On(form, () => form.Visible));
+            // Under load Mono may run this check while showing the window, before Load; Load sets the title.
+            WaitFor(() => (form = Application.OpenForms.OfType<LastSharpForm>().FirstOrDefault(f => !f.IsDisposed)) != null && form.IsHandleCreated && On(form, () => form.Visible && form.Text != "LastSharp"));
+            On(form, () => {
+                waker = new Control();
+                waker.CreateControl();
+            });
             return form;
         }
 
@@ -100,7 +107,14 @@ namespace LastSharp.Tests {
         public static void Close(Form form) {
             Answer = DialogResult.Yes;
             form.BeginInvoke(new Action(form.Close));
-            Assert.True(program.Join(30000), "the program did not end");
+            // Mono may post the program's end to a window of the first program's thread, after
+            // which this program would go on; once the window is gone, it is posted here.
+            var post = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethods(All).First(m => m.Name == "PostMessage" && m.GetParameters().Length == 4 && m.GetParameters()[0].ParameterType == typeof(IntPtr));
+            var quit = Enum.ToObject(typeof(Control).Assembly.GetType("System.Windows.Forms.Msg"), 0x12);
+            for (var i = 0; i < 60 && !program.Join(500); i++) {
+                if (form.IsDisposed) post.Invoke(null, new object[] {waker.Handle, quit, IntPtr.Zero, IntPtr.Zero});
+            }
+            Assert.True(program.Join(0), "the program did not end");
         }
 
         public static void WaitFor(Func<Boolean> condition, int ms = 30000) {

@@ -31,6 +31,8 @@ namespace LastSharp.Tests {
         }
 
         private static Thread program;
+        /// <summary>A control on the program's thread.</summary>
+        private static Control waker;
 
         [DllImport("__Internal")]
         private static extern int mono_runtime_set_main_args(int argc, String[] argv);
@@ -95,14 +97,37 @@ namespace LastSharp.Tests {
             program.Start();
             WaitFor(() => (form = Application.OpenForms.OfType<LastSharpForm>().FirstOrDefault(f => !before.Contains(f))) != null && form.IsHandleCreated &&
                           On(form, () => form.Text.Contains(GlobalSettings.LastSharpVersion)));
+            // Mono's WindowsFormsSynchronizationContext posts through one control, made on the
+            // first program's thread; each program gets its own.
+            On(form, () => {
+                waker = new Control();
+                waker.CreateControl();
+                typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", All).SetValue(null, waker);
+            });
             return form;
         }
 
         /// <summary>Closes the main window, answering its question with Yes, and waits for the program's end.</summary>
         public static void Close(Form form) {
             Answer = DialogResult.Yes;
+            Wake(form);
             form.BeginInvoke(new Action(form.Close));
-            Assert.True(program.Join(30000), "the program did not end");
+            // Mono may post the program's end to a window of the first program's thread, after
+            // which this program would go on; once the window is gone, it is posted here.
+            var post = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethods(All).First(m => m.Name == "PostMessage" && m.GetParameters().Length == 4 && m.GetParameters()[0].ParameterType == typeof(IntPtr));
+            var quit = Enum.ToObject(typeof(Control).Assembly.GetType("System.Windows.Forms.Msg"), 0x12);
+            for (var i = 0; i < 60 && !program.Join(500); i++) {
+                if (form.IsDisposed) post.Invoke(null, new object[] {waker.Handle, quit, IntPtr.Zero, IntPtr.Zero});
+            }
+            Assert.True(program.Join(0), "the program did not end");
+        }
+
+        /// <summary>
+        /// Under Mono the loop of a dialog closed from another thread waits for one more message
+        /// before it ends; a repaint of the window gives it one.
+        /// </summary>
+        public static void Wake(Form form) {
+            On(form, form.Invalidate);
         }
 
         public static void WaitFor(Func<Boolean> condition, int ms = 30000) {

@@ -2238,6 +2238,12 @@ namespace LastSharp.Forms {
                     }
                 };
 
+                // Mono's shell execute finds no program for a folder; xdg-open opens it.
+                if (GlobalSettings.Mono) {
+                    p.StartInfo.FileName = "xdg-open";
+                    p.StartInfo.Arguments = "\"" + dir + "\"";
+                }
+
                 p.Start();
             } else {
                 MessageBox.Show(LanguageManager.M("Die Datei existiert nicht."), LanguageManager.M("Fehler"),

@@ -39,6 +39,9 @@ namespace LastFmServer {
 
         /// <summary>What the tuned station has not handed out yet.</summary>
         public List<Song> Station = new List<Song>();
+        /// <summary>What each station (by its URL) has handed out; tuning in again goes on with the rest.</summary>
+        public Dictionary<String, HashSet<Song>> Heard = new Dictionary<String, HashSet<Song>>();
+        public HashSet<Song> Handed = new HashSet<Song>();
         /// <summary>How often the user tuned in; the locations handed out before the last time are void.</summary>
         public int Tuned;
     }
@@ -321,7 +324,9 @@ namespace LastFmServer {
         }
 
         private void TuneIn(User u, String url) {
-            u.Station = Station(u, url).Distinct().ToList();
+            if (!u.Heard.ContainsKey(url)) u.Heard[url] = new HashSet<Song>();
+            u.Handed = u.Heard[url];
+            u.Station = Station(u, url).Distinct().Where(s => !u.Handed.Contains(s)).ToList();
             u.Tuned++;
         }
 
@@ -330,6 +335,7 @@ namespace LastFmServer {
             u.Station.RemoveAll(u.Banned.Contains);
             var few = u.Station.Take(Few).ToList();
             u.Station.RemoveRange(0, few.Count);
+            u.Handed.UnionWith(few);
             return Xspf(u, few);
         }
 

@@ -1,9 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
+using LastSharp.Classes.Static;
+using LastSharp.Forms;
 using LastUtility.Classes;
 using LastUtility.Interfaces;
 using Xunit;
@@ -61,6 +67,135 @@ namespace LastSharp.Tests {
             Assert.False(result.Item2);
             Assert.IsType<TimeoutException>(result.Item3);
             Assert.Empty(Directory.GetFiles(dir));
+        }
+    }
+}
+
+namespace LastSharp.Tests {
+    public class DownloadJobTests : ServiceTests {
+        /// <summary>
+        /// A program that adds its arguments to the file beside it named like it with ".args",
+        /// in a folder that goes first in PATH.
+        /// </summary>
+        private static String Fake(String name) {
+            var dir = UI.Dir + "bin/";
+            Directory.CreateDirectory(dir);
+            File.Delete(dir + name + ".args");
+            File.WriteAllText(dir + name, "#!/bin/sh\necho \"$@\" >> \"" + dir + name + ".args\"\n");
+            Process.Start("chmod", "+x " + dir + name).WaitForExit();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            if (!path.StartsWith(dir)) Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            return dir + name;
+        }
+
+        private static String Args(String program) {
+            return File.Exists(program + ".args") ? File.ReadAllText(program + ".args") : "";
+        }
+
+        [Fact]
+        public void DoubleClickAndDetailsItemShowTitleArtistAlbumAndImage() {
+            BeforeStart = () => GlobalSettings.Mono = false;
+            Open();
+            TuneIn(0, "rock");
+
+            Details(0);
+            Assert.Equal("Dawn (0:02)", Text("lblTrackTitle"));
+            Assert.Equal("Alpha / Album: First", Text("lblTrackArtist"));
+            Assert.Equal(Server.Address + "/image/1", UI.On(Form, () => Get<PictureBox>("pbTrackImage").ImageLocation));
+            ClickOnRow(1, "tsiShowDetails");
+            UI.WaitFor(() => Text("lblTrackTitle") == "Dusk (0:02)");
+            UI.Close(Form);
+        }
+
+        [Fact]
+        public void DownloadShowsProgressThenTagsNormalisesSavesCoverListsAndRemembers() {
+            var mp3gain = Fake("mp3gain");
+            Open("TrackNumberInFilename", "True", "NormalizeFiles", "True", "NormalizeParameters", "-r", "CreateM3UPlaylists", "True");
+            TuneIn(0, "rock");
+            var shown = new List<String>();
+            ((Track) Get<IPlaylist<ILastFMTrack>>("CurrentPlaylist").Get(0)).OnDownloadProgress +=
+                p => shown.Add(UI.On(Form, () => Get<ProgressBar>("pbDownload").Value + " " + Text("lblPercent") + " " + Get<NotifyIcon>("niLastSharp").Text));
+
+            Download(0);
+            var file = UI.Dir + "music/Alpha/01 - Alpha - Dawn.mp3";
+            Assert.Contains("100 100 % Downloading: Alpha - Dawn", shown);
+            Assert.Matches(@"^\[[^\]]+\] Alpha - Dawn \(9\.\d KB\)$", UI.On(Form, () => Get<ListBox>("lblLastLoaded").Items[0].ToString()));
+            Assert.Contains("Alpha/01 - Alpha - Dawn.mp3", File.ReadAllText(UI.Dir + "music/LastSharp.m3u"));
+            UI.WaitFor(() => File.Exists(UI.Dir + "music/Alpha/cover.jpg"));
+            Assert.Equal("-r " + file + "\n", Args(mp3gain));
+            using (var tags = TagLib.File.Create(file)) {
+                Assert.Equal("First", tags.Tag.Album);
+                Assert.Equal(1u, tags.Tag.Track);
+                Assert.Single(tags.Tag.Pictures);
+            }
+            UI.Close(Form);
+            Assert.Contains("alpha - dawn", File.ReadAllLines(UI.Dir + ".lib/library"));
+        }
+
+        [Fact]
+        public void PresentFileIsToldAndARememberedOneIsLoadedAgainOnYes() {
+            Open("RememberDownloads", "False");
+            TuneIn(0, "rock");
+            Download(0);
+            GlobalSettings.RememberDownloads = true;
+            Download(1);
+            File.Delete(UI.Dir + "music/Alpha/Alpha - Dusk.mp3");
+            TuneIn(1, "Alpha");
+            UI.Answer = DialogResult.Yes;
+
+            Details(0);
+            UI.Click(Form, Form, "btDownload");
+            UI.WaitFor(() => UI.Shown("Die Datei befindet sich bereits auf Ihrem Rechner."));
+            Details(1);
+            UI.Click(Form, Form, "btDownload");
+            UI.WaitFor(() => File.Exists(UI.Dir + "music/Alpha/Alpha - Dusk.mp3"));
+            Assert.True(UI.Shown("Noch einmal herunterladen?"));
+            UI.WaitFor(() => !LastSharpForm.Downloading);
+            UI.Close(Form);
+        }
+
+        [Fact]
+        public void AutoContinueLoadsTheCheckedRowsAndReloadsTheStationAtTheirEnd() {
+            Open("ContinueDownloading", "True", "ReloadPlaylist", "True", "PlaylistItemNumber", "3");
+            TuneIn(0, "pop");
+            Download(0);
+
+            UI.WaitFor(() => UI.Shown("Die Playlist ist leer."));
+            foreach (var title in new[] {"One", "Two", "Three", "Four"})
+                Assert.True(File.Exists(UI.Dir + "music/Epsilon/Epsilon - " + title + ".mp3"), title);
+            UI.WaitFor(() => !LastSharpForm.Downloading && !LastSharpForm.GettingPlaylist);
+            UI.Close(Form);
+        }
+
+        [Fact]
+        public void PlayAfterDownloadStartsTheExternPlayerAndTheLastLoadedMenuPlaysAndOpensTheFolder() {
+            var player = Fake("player");
+            var opener = Fake("xdg-open");
+            Open("PlayAfterDownload", "True", "ExternPlayerFile", player, "ExternPlayerCallString", "-f %f");
+            TuneIn(0, "rock");
+            Download(0);
+            var played = "-f " + UI.Dir + "music/Alpha/Alpha - Dawn.mp3\n";
+            UI.WaitFor(() => Args(player) == played);
+
+            UI.On(Form, () => Get<ListBox>("lblLastLoaded").SelectedIndex = 0);
+            UI.Click(Form, Form, "tsiPlay");
+            UI.WaitFor(() => Args(player) == played + played);
+            UI.Click(Form, Form, "tsiOpenFolder");
+            UI.WaitFor(() => Args(opener) == UI.Dir + "music/Alpha\n");
+            UI.Close(Form);
+        }
+
+        [Fact]
+        public void SelectAllChecksTheRowsStillToLoadAndDeselectAllNone() {
+            Open();
+            TuneIn(0, "rock");
+            Download(0);
+
+            ClickOnRow(1, "tsiDeselectAll");
+            UI.WaitFor(() => Checked().SequenceEqual(new[] {false, false, false}));
+            ClickOnRow(1, "tsiSelectAll");
+            UI.WaitFor(() => Checked().SequenceEqual(new[] {false, true, true}));
+            UI.Close(Form);
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using LastUtility.Classes;
 using Xunit;
 
@@ -57,6 +59,74 @@ namespace LastSharp.Tests {
             Assert.Equal("", ComplexFilter.FromFile(file, "tag=pop").ToString());
             Assert.Equal("queen, t:bohemian", ComplexFilter.FromFile(file, "tag=rock").ToString());
             File.Delete(file);
+        }
+    }
+}
+
+namespace LastSharp.Tests {
+    /// <summary>The filters of the main window on the rows of the tag "rock": Alpha - Dawn, Alpha - Dusk (album First), Gamma - Storm (Sky).</summary>
+    public class FilterJobTests : ServiceTests {
+        private void Filter(int kind, String text) {
+            UI.On(Form, () => {
+                Get<ComboBox>("cbbFilter").SelectedIndex = kind;
+                Get<TextBox>("txtFilter").Text = text;
+            });
+        }
+
+        private void Rows(params Boolean[] expected) {
+            UI.WaitFor(() => Checked().SequenceEqual(expected));
+        }
+
+        [Fact]
+        public void ArtistFilterChecksTheMatchingRowsAnewAsItChangesAndStopsWhenUnchecked() {
+            Open();
+            TuneIn(0, "rock");
+            Download(0);
+            UI.On(Form, () => Get<CheckBox>("cbAuto").Checked = Get<CheckBox>("cbFilter").Checked = true);
+
+            Filter(0, "gamma");
+            Rows(false, false, true);
+            Filter(0, "alpha");
+            Rows(false, true, false);
+            UI.On(Form, () => Get<CheckBox>("cbFilter").Checked = false);
+            Rows(false, true, true);
+            UI.Close(Form);
+        }
+
+        [Fact]
+        public void AlbumFilterChecksTheRowsOfTheAlbum() {
+            Open("ContinueDownloading", "True", "FilterSetting", "ALBUM", "FilterString", "sky");
+            TuneIn(0, "rock");
+            Rows(false, false, true);
+            UI.Close(Form);
+        }
+
+        [Fact]
+        public void ComplexFilterChecksTheRowsThatHoldItsTerms() {
+            Open("ContinueDownloading", "True", "FilterSetting", "COMPLEX", "FilterString", "t:dawn, t:storm, gdur:0:01");
+            TuneIn(0, "rock");
+            Rows(true, false, true);
+            Filter(2, "art:alpha, dur:0:01");
+            Rows(false, false, false);
+            UI.Close(Form);
+        }
+
+        [Fact]
+        public void FilterFileUsesTheSectionOfTheTunedTagShowsItAndReadsItAgain() {
+            var file = UI.Dir + "filters/mine.txt";
+            BeforeStart = () => {
+                Directory.CreateDirectory(UI.Dir + "filters");
+                File.WriteAllLines(file, new[] {"[tag=rock]", "gamma", "[default]", "alpha"});
+            };
+            Open("ContinueDownloading", "True", "FilterSetting", "FILE");
+            TuneIn(0, "rock");
+
+            Rows(false, false, true);
+            Assert.Equal("gamma", UI.On(Form, () => Get<ToolTip>("ttInfo").GetToolTip(Get<ComboBox>("cbbFilterFile"))));
+            File.WriteAllLines(file, new[] {"[tag=rock]", "t:dusk"});
+            UI.Click(Form, Form, "btReloadFilterFile");
+            Rows(false, true, false);
+            UI.Close(Form);
         }
     }
 }

@@ -81,10 +81,11 @@ namespace LastSharp.Tests {
             lock (Messages) Messages.Clear();
             Answer = DialogResult.OK;
 
-            var values = new List<String> {"CheckForUpdate", "False"};
-            values.AddRange(pairs);
+            // A later pair overrides an earlier one of the same name.
+            var settings = new XElement("settings", new XElement("CheckForUpdate", "False"));
+            for (var i = 0; i < pairs.Length; i += 2) settings.SetElementValue(pairs[i], pairs[i + 1]);
             Directory.CreateDirectory(Dir + "settings");
-            new XElement("settings", Enumerable.Range(0, values.Count / 2).Select(i => new XElement(values[2 * i], values[2 * i + 1]))).Save(Dir + "settings/" + file);
+            settings.Save(Dir + "settings/" + file);
         }
 
         /// <summary>Runs Program.Main with the arguments and returns the main window once it has loaded.</summary>

@@ -16,7 +16,7 @@ namespace LastSharp.Tests {
         /// <summary>Waits until the message was shown and answered.</summary>
         private void Told(String message) {
             UI.WaitFor(() => UI.Shown(message));
-            UI.WaitFor(() => UI.On(Form, () => Application.OpenForms.Count == 1));
+            UI.WaitFor(() => UI.On(Form, () => Application.OpenForms.Cast<Form>().All(f => f.GetType().Name != "MessageBoxForm")));
         }
 
         [Theory, InlineData(true), InlineData(false)]

@@ -71,6 +71,11 @@ namespace LastSharp.Tests {
         /// settings file with the given name/value pairs (no update check unless given).
         /// </summary>
         public static void Fresh(String file, params String[] pairs) {
+            // A program that a failed test left open is ended first.
+            if (program != null && program.IsAlive) {
+                waker.BeginInvoke(new Action(Application.ExitThread));
+                program.Join(10000);
+            }
             foreach (var d in new[] {"settings", ".lib", "music", "filters"}) {
                 if (Directory.Exists(Dir + d)) Directory.Delete(Dir + d, true);
             }
@@ -96,8 +101,8 @@ namespace LastSharp.Tests {
             program.SetApartmentState(ApartmentState.STA);
             program.IsBackground = true;
             program.Start();
-            WaitFor(() => (form = Application.OpenForms.OfType<LastSharpForm>().FirstOrDefault(f => !before.Contains(f))) != null && form.IsHandleCreated &&
-                          On(form, () => form.Text.Contains(GlobalSettings.LastSharpVersion)));
+            var loaded = typeof(Form).GetField("is_loaded", All);
+            WaitFor(() => (form = Application.OpenForms.OfType<LastSharpForm>().FirstOrDefault(f => !before.Contains(f))) != null && (Boolean) loaded.GetValue(form));
             // Mono's WindowsFormsSynchronizationContext posts through one control, made on the
             // first program's thread; each program gets its own.
             On(form, () => {

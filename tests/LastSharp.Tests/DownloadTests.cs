@@ -155,10 +155,10 @@ namespace LastSharp.Tests {
         }
 
         [Fact]
-        public void AutoContinueLoadsTheCheckedRowsAndReloadsTheStationAtTheirEnd() {
+        public void DownloadItemStartsAndAutoContinueLoadsTheCheckedRowsAndReloadsTheStationAtTheirEnd() {
             Open("ContinueDownloading", "True", "ReloadPlaylist", "True", "PlaylistItemNumber", "3");
             TuneIn(0, "pop");
-            Download(0);
+            ClickOnRow(0, "tsiDownload");
 
             UI.WaitFor(() => UI.Shown("Die Playlist ist leer."));
             foreach (var title in new[] {"One", "Two", "Three", "Four"})

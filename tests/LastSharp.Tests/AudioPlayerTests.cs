@@ -157,6 +157,8 @@ namespace LastSharp.Tests {
             var a = Mp3(Music, "a", 1);
             var b = Mp3(Music, "b", 3);
 
+            // Mono's dialog would otherwise open the folder it last showed, which may be gone.
+            Get<OpenFileDialog>("mp3OpenDialog").InitialDirectory = Music;
             UI.Click(player, player, "tsiAddFile");
             Answer(Get<OpenFileDialog>("mp3OpenDialog"), "\"" + a + "\" \"" + b + "\"");
 
@@ -185,6 +187,7 @@ namespace LastSharp.Tests {
         public void ExportsTheListAsM3U() {
             Start("IRRKLANG", 30, "a", "b");
 
+            Get<SaveFileDialog>("m3uSaveDialog").InitialDirectory = Music;
             UI.Click(player, player, "tsiExport");
             Answer(Get<SaveFileDialog>("m3uSaveDialog"), Music + "list.m3u");
 

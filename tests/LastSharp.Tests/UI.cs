@@ -104,11 +104,14 @@ namespace LastSharp.Tests {
             var loaded = typeof(Form).GetField("is_loaded", All);
             WaitFor(() => (form = Application.OpenForms.OfType<LastSharpForm>().FirstOrDefault(f => !before.Contains(f))) != null && (Boolean) loaded.GetValue(form));
             // Mono's WindowsFormsSynchronizationContext posts through one control, made on the
-            // first program's thread; each program gets its own.
+            // first program's thread; each program gets its own. A thread that waits for its next
+            // message at times misses the wake-up of one posted to it and sleeps until another
+            // comes, as a user's mouse would bring; a timer on its thread wakes it.
             On(form, () => {
                 waker = new Control();
                 waker.CreateControl();
                 typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", All).SetValue(null, waker);
+                new System.Windows.Forms.Timer {Interval = 100}.Start();
             });
             return form;
         }

@@ -38,6 +38,8 @@ namespace LastUtility.Classes {
         private Timer watchdog;
         private DateTime lastReceived;
         private Boolean timedOut;
+        /// <summary>The image's bytes, once loaded for the tags or the cover file.</summary>
+        private byte[] imageData;
 
         public Boolean IsBusy {
             get { return client != null; }
@@ -111,9 +113,7 @@ namespace LastUtility.Classes {
             var part = target + ".part";
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
 
-            client = new WebClient();
-            if (Utilities.ConnectionSettings != null)
-                Utilities.ConnectionSettings.ApplySettings(client, true);
+            client = Utilities.CreateWebClient(true);
 
             timedOut = false;
             lastReceived = DateTime.Now;
@@ -187,7 +187,10 @@ namespace LastUtility.Classes {
                 var info = TrackInfo.Get(Artist, Title);
                 if (info.Album != "") Album = info.Album;
                 if (info.TrackNumber > 0) TrackNumber = info.TrackNumber;
-                if (info.Image != "") ImagePath = info.Image;
+                if (info.Image != "") {
+                    ImagePath = info.Image;
+                    imageData = null;
+                }
             } catch (Exception ex) {
                 Log.DumpException("Track.LastFMGetInfos", ex, Artist + " - " + Title);
             }
@@ -203,17 +206,22 @@ namespace LastUtility.Classes {
                     tag.Album = Album;
                     tag.Track = (uint) Math.Max(TrackNumber, 0);
 
-                    if (ImagePath.StartsWith("http")) {
-                        using (var web = new WebClient()) {
-                            tag.Pictures = new TagLib.IPicture[] {new TagLib.Picture(new TagLib.ByteVector(web.DownloadData(ImagePath)))};
-                        }
-                    }
+                    if (ImagePath.StartsWith("http"))
+                        tag.Pictures = new TagLib.IPicture[] {new TagLib.Picture(new TagLib.ByteVector(ImageData()))};
 
                     file.Save();
                 }
             } catch (Exception ex) {
                 Log.DumpException("Track.SaveID3", ex, Path);
             }
+        }
+
+        /// <summary>The bytes of the image at ImagePath, loaded once.</summary>
+        private byte[] ImageData() {
+            if (imageData == null) {
+                using (var web = Utilities.CreateWebClient(true)) imageData = web.DownloadData(ImagePath);
+            }
+            return imageData;
         }
 
         /// <summary>Runs mp3gain with the parameters on the file.</summary>
@@ -240,11 +248,7 @@ namespace LastUtility.Classes {
                 Directory.CreateDirectory(temp);
                 var file = temp + Guid.NewGuid().ToString("N");
 
-                using (var web = new WebClient()) {
-                    if (Utilities.ConnectionSettings != null)
-                        Utilities.ConnectionSettings.ApplySettings(web, true);
-                    web.DownloadFile(ImagePath, file);
-                }
+                File.WriteAllBytes(file, ImageData());
 
                 var target = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), filename);
                 if (!File.Exists(target)) File.Copy(file, target);

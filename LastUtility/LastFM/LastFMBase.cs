@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Threading;
 using System.Xml;
 using LastUtility.Classes;
 using LastUtility.Interfaces;
+using LastUtility.Static;
 
 namespace LastUtility.LastFM {
     /// <summary>
@@ -93,12 +93,7 @@ namespace LastUtility.LastFM {
             var request = (HttpWebRequest) WebRequest.Create(url);
             Connection.ApplySettings(request, true);
 
-            if (body != null) {
-                var data = Encoding.UTF8.GetBytes(body);
-                request.Method = "POST";
-                request.ContentType = "application/x-www-form-urlencoded";
-                using (var s = request.GetRequestStream()) s.Write(data, 0, data.Length);
-            }
+            if (body != null) Utilities.Post(request, body);
 
             using (var response = request.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream())) {

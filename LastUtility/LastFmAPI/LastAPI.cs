@@ -44,14 +44,8 @@ namespace LastUtility.LastFmAPI {
             var doc = new XmlDocument();
 
             try {
-                HttpWebRequest request;
-                if (signed) {
-                    request = Utilities.CreateRequest(url, true);
-                    request.Method = "POST";
-                    request.ContentType = "application/x-www-form-urlencoded";
-                    var body = Encoding.UTF8.GetBytes(query);
-                    using (var s = request.GetRequestStream()) s.Write(body, 0, body.Length);
-                } else request = Utilities.CreateRequest(url + "?" + query, true);
+                var request = Utilities.CreateRequest(signed ? url : url + "?" + query, true);
+                if (signed) Utilities.Post(request, query);
 
                 using (var response = request.GetResponse()) doc.Load(response.GetResponseStream());
             } catch (WebException ex) {

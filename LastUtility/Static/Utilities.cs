@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Text;
 using LastUtility.Interfaces;
 
 namespace LastUtility.Static {
@@ -15,6 +16,22 @@ namespace LastUtility.Static {
             if (ConnectionSettings != null)
                 ConnectionSettings.ApplySettings(request, proxyIfAvailable);
             return request;
+        }
+
+        /// <summary>A web client with the program's connection settings.</summary>
+        public static WebClient CreateWebClient(Boolean proxyIfAvailable) {
+            var client = new WebClient();
+            if (ConnectionSettings != null)
+                ConnectionSettings.ApplySettings(client, proxyIfAvailable);
+            return client;
+        }
+
+        /// <summary>Posts the form-encoded body with the request.</summary>
+        public static void Post(HttpWebRequest request, String body) {
+            var data = Encoding.UTF8.GetBytes(body);
+            request.Method = "POST";
+            request.ContentType = "application/x-www-form-urlencoded";
+            using (var s = request.GetRequestStream()) s.Write(data, 0, data.Length);
         }
 
         /// <summary>

@@ -939,6 +939,8 @@ namespace LastSharp.Forms {
             // Backslashes are replaced with forward slashes so the directory and file name are
             // passed with '/' separators.
             FileInfo fi = new FileInfo(m3uSaveDialog.FileName.Replace("\\", "/"));
+            // AddToM3U appends; the exported list replaces the file the dialog chose.
+            fi.Delete();
             for (int i = 0; i < Tracks.Length; i++) {
                 Track t = (Track)Tracks.Get(i);
                 t.AddToM3U(fi.DirectoryName + "/", fi.Name, false);

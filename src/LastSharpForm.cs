@@ -35,7 +35,7 @@ namespace LastSharp.Forms {
 
                 // When MP3 resolving is on and a session exists, the session cookie is sent to the
                 // request's own host.
-                if (GlobalSettings.ResolveMP3 && GlobalSettings.LastFM != null) {
+                if (GlobalSettings.ResolveMP3 && GlobalSettings.LastFM != null && GlobalSettings.LastFM.Session != null) {
                     request.CookieContainer = new CookieContainer();
                     request.CookieContainer.Add(new Cookie("Session", GlobalSettings.LastFM.Session, "/", request.RequestUri.Host));
                 }
@@ -2221,7 +2221,7 @@ namespace LastSharp.Forms {
             // the top. The index is therefore mirrored: with 3 lines, the top line (0) maps to
             // LastLoaded item 2.
             var tr = LastLoaded.Get(lblLastLoaded.Items.Count - 1 - lblLastLoaded.SelectedIndex);
-            PlayTrack(tr, true);
+            PlayTrack(tr, false);
         }
 
         private void tsiOpenFolder_Click(object sender, EventArgs e) {

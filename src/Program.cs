@@ -11,7 +11,7 @@ namespace LastSharp {
         [STAThread]
         static void Main(String[] args) {
             if (args.Length >= 2 && args[0] == "/s")
-                GlobalSettings.SettingsFile = args[1];
+                GlobalSettings.SettingsFile = String.Join(" ", args, 1, args.Length - 1);
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);

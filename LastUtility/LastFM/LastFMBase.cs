@@ -43,11 +43,12 @@ namespace LastUtility.LastFM {
         protected abstract IEnumerable<ILastFMTrack> RequestPlaylist();
 
         /// <summary>
-        /// Asks for playlists until count tracks are held or second requests are made, with the
-        /// helper's pause between two requests, and reports each step.
+        /// Asks for playlists until count tracks are held or second requests (at least one) are
+        /// made, with the helper's pause between two requests, and reports each step.
         /// </summary>
         public IPlaylist<ILastFMTrack> GetPlaylist(int count, int second) {
             var pl = new BasicPlaylist<ILastFMTrack>("Playlist");
+            second = Math.Max(second, 1);
 
             for (var i = 0; i < second && pl.Length < count; i++) {
                 if (i > 0) Thread.Sleep(Helper.GetTuneInPause());

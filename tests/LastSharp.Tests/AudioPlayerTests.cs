@@ -184,14 +184,17 @@ namespace LastSharp.Tests {
         }
 
         [Fact]
-        public void ExportsTheListAsM3U() {
+        public void ExportsTheListAsM3UReplacingTheChosenFile() {
             Start("IRRKLANG", 30, "a", "b");
+            File.WriteAllText(Music + "list.m3u", "#EXTM3U\nold.mp3\n");
+            UI.Answer = DialogResult.Yes;
 
             Get<SaveFileDialog>("m3uSaveDialog").InitialDirectory = Music;
             UI.Click(player, player, "tsiExport");
             Answer(Get<SaveFileDialog>("m3uSaveDialog"), Music + "list.m3u");
 
-            UI.WaitFor(() => File.Exists(Music + "list.m3u"));
+            // The old file is gone for a moment before the list is written.
+            UI.WaitFor(() => { try { return File.ReadAllText(Music + "list.m3u").Contains("b.mp3"); } catch (IOException) { return false; } });
             Assert.Equal(new[] {"#EXTM3U", "#EXTINF:29,Artist - a", Music + "a.mp3", "#EXTINF:29,Artist - b", Music + "b.mp3"}, File.ReadAllLines(Music + "list.m3u"));
             UI.Close(form);
         }

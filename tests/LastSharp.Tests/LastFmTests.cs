@@ -62,6 +62,23 @@ namespace LastSharp.Tests {
         }
 
         [Theory, InlineData(true), InlineData(false)]
+        public void WithMP3LinksResolvedConnectsAndDownloadsThroughTheResolvedLink(Boolean radioAPI) {
+            Open(radioAPI, "anna", "secret", "ResolveMP3", "True");
+            Connect();
+            TuneIn(0, "rock");
+            Download(0);
+            Assert.Empty(UI.Messages);
+            UI.Close(Form);
+        }
+
+        [Fact]
+        public void APlaylistLengthUnderThreeListsThatManyTracks() {
+            Open("PlaylistItemNumber", "2");
+            Assert.Equal(Rows("Alpha - Dawn|Alpha - Dusk"), TuneIn(0, "rock"));
+            UI.Close(Form);
+        }
+
+        [Theory, InlineData(true), InlineData(false)]
         public void LoveAndBanAreConfirmedAndChangeWhatTheStationsServe(Boolean radioAPI) {
             Open(radioAPI, "anna", "secret");
             Connect();

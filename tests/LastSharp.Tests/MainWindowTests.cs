@@ -49,14 +49,15 @@ namespace LastSharp.Tests {
 
         [Fact]
         public void SettingsFileArgumentReadsAndWritesThatFile() {
-            UI.Fresh("other.xml", "Station", "jazz");
-            var form = UI.Start("/s", "other.xml");
+            // "/s home office.xml" reaches Main as three arguments.
+            UI.Fresh("home office.xml", "Station", "jazz");
+            var form = UI.Start("/s", "home", "office.xml");
 
             Assert.Equal("jazz", UI.On(form, () => UI.Get<TextBox>(form, "station").Text));
             UI.On(form, () => UI.Get<TextBox>(form, "station").Text = "blues");
             UI.Close(form);
 
-            Assert.Equal("blues", Saved("other.xml", "Station"));
+            Assert.Equal("blues", Saved("home office.xml", "Station"));
             Assert.False(File.Exists(UI.Dir + "settings/settings.xml"));
         }
 

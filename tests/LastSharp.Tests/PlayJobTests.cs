@@ -28,6 +28,21 @@ namespace LastSharp.Tests {
         }
 
         [Fact]
+        public void LastLoadedPlayPlaysTheDownloadedFile() {
+            Open();
+            TuneIn(0, "rock");
+            Download(0);
+            UI.WaitFor(() => UI.On(Player, () => Player.PlaylistLength) == 1);
+
+            UI.On(Form, () => Get<ListBox>("lblLastLoaded").SelectedIndex = 0);
+            UI.Click(Form, Form, "tsiPlay");
+            UI.WaitFor(() => AudioPlayer.PlayerEngine.IsPlaying && UI.On(Player, () => Player.Text) == "Alpha - Dawn");
+            Assert.False(UI.On(Player, Player.CurrentTrackIsStream));
+            Assert.Equal(1, UI.On(Player, () => Player.PlaylistLength));
+            UI.Close(Form);
+        }
+
+        [Fact]
         public void PlayOnlyStreamsTheTrackAfterTheWarningAndRetiresTheRowsUpToIt() {
             Open();
             TuneIn(0, "rock");

@@ -458,7 +458,8 @@ namespace LastSharp.Forms {
                     // dropped on load.
                     while (!r.EndOfStream) {
                         string file = r.ReadLine();
-                        AddTrack(file);
+                        // A file that can't be read is logged and skipped; the others still load.
+                        try { AddTrack(file); } catch (Exception ex) { Log.DumpException("AudioPlayer.LoadPlaylist", ex, file); }
                     }
                 }
                 catch {
@@ -800,16 +801,18 @@ namespace LastSharp.Forms {
                 btPause.Enabled = true;
                 btPlay.Enabled = false;
                 tbTrackPosition.Enabled = this.CurrentTrack.IsLocal;
-                // A finished track is replayed from the start through PlayTrack; a paused one is
-                // resumed.
+                // A finished track is replayed from the start through PlayTrack, which starts its
+                // watcher; a paused one is resumed, and its watcher still runs.
                 if ((PlayerEngine.CurrentTrack.IsFinished)) {
                     PlayTrack(CurrentTrackPos);
                 }
                 else {
                     PlayerEngine.Resume();
                 }
-                CurrentWatchingThread = new Thread(this.WatchPlayPosition);
-                CurrentWatchingThread.Start();
+                if (CurrentWatchingThread == null || !CurrentWatchingThread.IsAlive) {
+                    CurrentWatchingThread = new Thread(this.WatchPlayPosition);
+                    CurrentWatchingThread.Start();
+                }
             }
         }
 
@@ -957,8 +960,10 @@ namespace LastSharp.Forms {
             if (e.Button == MouseButtons.Left && e.Clicks <= 1) {
                 // DoDragDrop blocks until the drop finishes. If the drop inserted the copy above
                 // the dragged row, the original is now at index + 1; otherwise it is still at
-                // index. Either way the original row is removed afterwards.
-                this.DoDragDrop(s, DragDropEffects.Move);
+                // index. Either way the original row is removed afterwards, unless nothing took
+                // the drop.
+                if (this.DoDragDrop(s, DragDropEffects.Move) == DragDropEffects.None)
+                    return;
                 if (s == ((ListBox)sender).Items[index].ToString()) {
                     ((ListBox)sender).Items.RemoveAt(index);
                     this.DragStartPos = index;

@@ -34,8 +34,9 @@ namespace LastSharp.Forms {
                 request.UserAgent = GlobalSettings.LastFMClientVersionString;
 
                 // When MP3 resolving is on and a session exists, the session cookie is sent to the
-                // request's own host.
-                if (GlobalSettings.ResolveMP3 && GlobalSettings.LastFM != null && GlobalSettings.LastFM.Session != null) {
+                // Last.fm service's host alone.
+                if (GlobalSettings.ResolveMP3 && GlobalSettings.LastFM != null && GlobalSettings.LastFM.Session != null &&
+                    request.RequestUri.Host == new Uri(GlobalSettings.LastFMAddress).Host) {
                     request.CookieContainer = new CookieContainer();
                     request.CookieContainer.Add(new Cookie("Session", GlobalSettings.LastFM.Session, "/", request.RequestUri.Host));
                 }

@@ -342,6 +342,8 @@ namespace LastSharp.Tests {
             UI.WaitFor(() => Titles.SequenceEqual(new[] {"b", "d", "a", "c"}));
             Assert.Equal("b", Current);
 
+            // A row let go beside the list stays in it (the last check finds a lost row).
+            Mouse(list, row(1), new Point(-100, 20));
             Mouse(list, row(3), row(0));
             UI.WaitFor(() => Titles.SequenceEqual(new[] {"c", "b", "d", "a"}));
             Assert.Equal("b", Current);

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using LastSharp.Classes.Static;
 using LastSharp.Forms;
 using LastUtility.Interfaces;
+using LastUtility.Static;
 using Xunit;
 
 namespace LastSharp.Tests {
@@ -68,6 +69,8 @@ namespace LastSharp.Tests {
             TuneIn(0, "rock");
             Download(0);
             Assert.Empty(UI.Messages);
+            // The session cookie goes to the service alone, not to another host such as a cover's.
+            Assert.Null(Utilities.CreateRequest("http://localhost/cover.jpg", true).CookieContainer);
             UI.Close(Form);
         }
 

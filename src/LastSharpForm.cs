@@ -95,7 +95,7 @@ namespace LastSharp.Forms {
         public static volatile Boolean Downloading = false;
 
         private static readonly int MaxContinueDownloadTries = 250;
-        private static Boolean ti = true;
+        private static Boolean TuneInEnabled = true;
 
         private IContainer components;
         private GroupBox gbLogin;
@@ -1094,10 +1094,10 @@ namespace LastSharp.Forms {
                     error = new Exception("retune");
             }
 
-            // Forcing ti to false first makes the following TuneInToggle flip it to true, so the
-            // tune-in controls are always enabled again after a download ends. This holds whatever
-            // state the toggle was left in.
-            ti = false;
+            // Forcing TuneInEnabled to false first makes the following TuneInToggle flip it to
+            // true, so the tune-in controls are always enabled again after a download ends. This
+            // holds whatever state the toggle was left in.
+            TuneInEnabled = false;
             TuneInToggle();
             btDownload.Text = LanguageManager.M("Download");
             btDownload.ImageIndex = 0;
@@ -1563,15 +1563,15 @@ namespace LastSharp.Forms {
         }
 
         private void TuneInToggle() {
-            ti = !ti;
+            TuneInEnabled = !TuneInEnabled;
 
-            ThreadSafe.Enable(btConnect, ti);
+            ThreadSafe.Enable(btConnect, TuneInEnabled);
             // The station box is active only for the tag, similar-artist and my-tags stations.
             // The tune-in button needs at least one playlist when index 2 is chosen.
-            ThreadSafe.Enable(station, ti && (ThreadSafe.Index(cbbTuneIn) <= 1 || ThreadSafe.Index(cbbTuneIn) == 7));
-            ThreadSafe.Enable(btTuneIn, ti && (ThreadSafe.Index(cbbTuneIn) != 2 || UserPlaylists.Count != 0));
-            ThreadSafe.Enable(cbbTuneIn, ti);
-            ThreadSafe.Enable(cbbPlaylists, ti && UserPlaylists.Count > 0);
+            ThreadSafe.Enable(station, TuneInEnabled && (ThreadSafe.Index(cbbTuneIn) <= 1 || ThreadSafe.Index(cbbTuneIn) == 7));
+            ThreadSafe.Enable(btTuneIn, TuneInEnabled && (ThreadSafe.Index(cbbTuneIn) != 2 || UserPlaylists.Count != 0));
+            ThreadSafe.Enable(cbbTuneIn, TuneInEnabled);
+            ThreadSafe.Enable(cbbPlaylists, TuneInEnabled && UserPlaylists.Count > 0);
         }
 
         private void ResetCurrentTrack() {
@@ -1595,10 +1595,10 @@ namespace LastSharp.Forms {
             GettingPlaylist = true;
             CurrentPlaylist = null;
             ResetCurrentTrack();
-            // Forcing ti to true first makes the following TuneInToggle flip it to false, so the
-            // controls are always disabled while the playlist loads. Each later TuneInToggle call
-            // in this method flips them back on.
-            ti = true;
+            // Forcing TuneInEnabled to true first makes the following TuneInToggle flip it to
+            // false, so the controls are always disabled while the playlist loads. Each later
+            // TuneInToggle call in this method flips them back on.
+            TuneInEnabled = true;
             TuneInToggle();
             Invoke(new MethodInvoker(() => tracks.Items.Clear()));
 
@@ -1755,8 +1755,8 @@ namespace LastSharp.Forms {
                 }
 
                 // This toggle disables the tune-in controls for the whole download.
-                // DownloadFinished re-enables them by forcing ti, and the stop branch below
-                // re-enables them by toggling again.
+                // DownloadFinished re-enables them by forcing TuneInEnabled, and the stop branch
+                // below re-enables them by toggling again.
                 TuneInToggle();
 
                 tracks.Items[i].Selected = true;

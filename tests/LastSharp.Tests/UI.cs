@@ -82,7 +82,7 @@ namespace LastSharp.Tests {
 
             typeof(GlobalSettings).TypeInitializer.Invoke(null, null);
             LastSharpForm.GettingPlaylist = LastSharpForm.Downloading = false;
-            typeof(LastSharpForm).GetField("ti", All).SetValue(null, true);
+            typeof(LastSharpForm).GetField("TuneInEnabled", All).SetValue(null, true);
             lock (Messages) Messages.Clear();
             Answer = DialogResult.OK;
 

@@ -958,16 +958,11 @@ namespace LastSharp.Forms {
         /// 
         /// </md>
         public void ShowDownloadProgress(int percentage) {
-            MethodInvoker x = null;
-
             try {
-                if (x == null) {
-                    x = () => {
-                        pbDownload.Value = percentage;
-                        lblPercent.Text = percentage + " %";
-                    };
-                }
-                Invoke(x);
+                Invoke(new MethodInvoker(() => {
+                    pbDownload.Value = percentage;
+                    lblPercent.Text = percentage + " %";
+                }));
             } catch {}
         }
 
@@ -1001,16 +996,11 @@ namespace LastSharp.Forms {
         }
 
         public void ShowPlaylistDownloadProgress(int percentage, String count) {
-            MethodInvoker x = null;
-
             try {
-                if (x == null) {
-                    x = () => {
-                        pbPlaylistProgress.Value = percentage;
-                        lblPLNum.Text = count;
-                    };
-                }
-                Invoke(x);
+                Invoke(new MethodInvoker(() => {
+                    pbPlaylistProgress.Value = percentage;
+                    lblPLNum.Text = count;
+                }));
             } catch {}
         }
 

@@ -719,8 +719,7 @@ namespace LastSharp.Forms {
             if (CurrentTrackPos < 0 || CurrentTrackPos >= Tracks.Length)
                 return false;
 
-            ILastFMTrack track = CurrentTrack;
-            return !track.IsLocal;
+            return !CurrentTrack.IsLocal;
         }
 
         #endregion
@@ -744,7 +743,7 @@ namespace LastSharp.Forms {
             if (cur < 0 || cur >= Tracks.Length) {
                 return;
             }
-            if (((LastUtility.Classes.BasicTrack)Tracks.Get(cur)).Path.StartsWith("http://")) {
+            if (Tracks.Get(cur).Path.StartsWith("http://")) {
                 return;
             }
             if (lbTracks.Items.Count > 0 && cur >= 0) {
@@ -803,7 +802,7 @@ namespace LastSharp.Forms {
                 tbTrackPosition.Enabled = this.CurrentTrack.IsLocal;
                 // A finished track is replayed from the start through PlayTrack, which starts its
                 // watcher; a paused one is resumed, and its watcher still runs.
-                if ((PlayerEngine.CurrentTrack.IsFinished)) {
+                if (PlayerEngine.CurrentTrack.IsFinished) {
                     PlayTrack(CurrentTrackPos);
                 }
                 else {
@@ -920,7 +919,7 @@ namespace LastSharp.Forms {
             Point pos = pbVolume.PointToClient(MousePosition);
             // Y grows downward, so the top of the bar gives 1.0 and the bottom 0.0. On the
             // 46-pixel bar a click at Y = 23 gives 0.5, shown as 50.
-            double rel = 1.0 - ((double)pos.Y / (double)pbVolume.Height);
+            double rel = 1.0 - ((double)pos.Y / pbVolume.Height);
             pbVolume.Value = Convert.ToInt32(Math.Round(rel * 100.0));
             PlayerEngine.Volume(rel);
         }
@@ -986,7 +985,7 @@ namespace LastSharp.Forms {
             if (e.Data.GetDataPresent(DataFormats.StringFormat)) {
                 // DragStartPos is the row index taken in MouseDown. The track is taken out of
                 // Tracks before reinsertion, so later indices are one lower at this point.
-                Track tr = (Track)this.Tracks.Get(this.DragStartPos);
+                ILastFMTrack tr = this.Tracks.Get(this.DragStartPos);
                 this.Tracks.RemoveAt(this.DragStartPos);
                 string s = (string)e.Data.GetData(DataFormats.StringFormat);
                 int idx = ((ListBox)sender).IndexFromPoint(((ListBox)sender).PointToClient(new Point(e.X, e.Y)));

@@ -1663,7 +1663,7 @@ namespace LastSharp.Forms {
 
             // The previous current row goes back to regular font, and the new row takes over its
             // bold font.
-            var tr = (Track) CurrentPlaylist.Get(i);
+            var tr = CurrentPlaylist.Get(i);
 
             if (!tr.Equals(CurrentTrack)) {
                 try {
@@ -1759,7 +1759,7 @@ namespace LastSharp.Forms {
                 // starts.
                 for (var ii = 0; ii <= CurrentTrackIndex; ii++) {
                     try {
-                        var t = (Track) CurrentPlaylist.Get(ii);
+                        var t = CurrentPlaylist.Get(ii);
                         t.CanDownload = false;
                         tracks.Items[ii].Checked = false;
                         tracks.Items[ii].ForeColor = Color.DarkGray;
@@ -1946,7 +1946,7 @@ namespace LastSharp.Forms {
         private bool autoAdd = false;
 
         private void tracks_ItemCheck(object sender, ItemCheckEventArgs e) {
-            var tr = (Track) CurrentPlaylist.Get(e.Index);
+            var tr = CurrentPlaylist.Get(e.Index);
             // Tracks that can no longer be downloaded always stay unchecked, even during
             // programmatic updates.
             if (tr != null && !tr.CanDownload) {
@@ -2095,7 +2095,7 @@ namespace LastSharp.Forms {
 
                 if (idx >= 0) {
                     tracks.Items[idx].Selected = true;
-                    var tr = (Track) CurrentPlaylist.Get(idx);
+                    var tr = CurrentPlaylist.Get(idx);
 
                     tsiDownload.Enabled = tr.CanDownload && !Downloading;
                     tsiPlayOnly.Enabled = !GlobalSettings.Mono && tr.CanDownload && !Downloading;
@@ -2146,14 +2146,14 @@ namespace LastSharp.Forms {
             AudioPlayer.Show();
 
             var idx = tracks.SelectedIndices[0];
-            var tr = (Track) CurrentPlaylist.Get(tracks.SelectedIndices[0]);
+            var tr = CurrentPlaylist.Get(idx);
 
             tracks.BeginUpdate();
             // As in opDownload, all tracks up to the streamed one are retired, so they are not
             // offered for download afterwards.
             for (var i = 0; i <= idx; i++) {
                 try {
-                    var t = (Track) CurrentPlaylist.Get(i);
+                    var t = CurrentPlaylist.Get(i);
                     t.CanDownload = false;
                     tracks.Items[i].Checked = false;
                     tracks.Items[i].ForeColor = Color.DarkGray;

@@ -128,7 +128,7 @@ namespace LastSharp.Forms {
         private ToolStripMenuItem tsiDeselectAll;
         private ListView tracks;
         private ColumnHeader column1;
-        private ListBox lblLastLoaded;
+        private ListBox lbLastLoaded;
         private NotifyIcon niLastSharp;
         private ComboBox comboBox1;
         private ComboBox comboBox2;
@@ -218,7 +218,7 @@ namespace LastSharp.Forms {
             btTuneIn = new Button();
             station = new TextBox();
             gbCurrent = new GroupBox();
-            lblLastLoaded = new ListBox();
+            lbLastLoaded = new ListBox();
             cmLastLoaded = new ContextMenuStrip(components);
             tsiPlay = new ToolStripMenuItem();
             tsiOpenFolder = new ToolStripMenuItem();
@@ -480,7 +480,7 @@ namespace LastSharp.Forms {
             station.KeyDown += new KeyEventHandler(station_KeyDown);
             // gbCurrent
             gbCurrent.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
-            gbCurrent.Controls.Add(lblLastLoaded);
+            gbCurrent.Controls.Add(lbLastLoaded);
             gbCurrent.Controls.Add(lblLastDownloaded);
             gbCurrent.Controls.Add(lblPercent);
             gbCurrent.Controls.Add(pbDownload);
@@ -494,19 +494,19 @@ namespace LastSharp.Forms {
             gbCurrent.TabIndex = 2;
             gbCurrent.TabStop = false;
             gbCurrent.Text = "Aktueller Titel";
-            // lblLastLoaded
-            lblLastLoaded.BackColor = SystemColors.Control;
-            lblLastLoaded.BorderStyle = BorderStyle.None;
-            lblLastLoaded.ContextMenuStrip = cmLastLoaded;
-            lblLastLoaded.Font = new Font("Microsoft Sans Serif", 6.75F, FontStyle.Regular, GraphicsUnit.Point, 0);
-            lblLastLoaded.FormattingEnabled = true;
-            lblLastLoaded.ItemHeight = 12;
-            lblLastLoaded.Items.AddRange(new object[] {"---"});
-            lblLastLoaded.Location = new Point(169, 88);
-            lblLastLoaded.Name = "lblLastLoaded";
-            lblLastLoaded.Size = new Size(249, 144);
-            lblLastLoaded.TabIndex = 10;
-            lblLastLoaded.MouseDown += new MouseEventHandler(lblLastLoaded_MouseClick);
+            // lbLastLoaded
+            lbLastLoaded.BackColor = SystemColors.Control;
+            lbLastLoaded.BorderStyle = BorderStyle.None;
+            lbLastLoaded.ContextMenuStrip = cmLastLoaded;
+            lbLastLoaded.Font = new Font("Microsoft Sans Serif", 6.75F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            lbLastLoaded.FormattingEnabled = true;
+            lbLastLoaded.ItemHeight = 12;
+            lbLastLoaded.Items.AddRange(new object[] {"---"});
+            lbLastLoaded.Location = new Point(169, 88);
+            lbLastLoaded.Name = "lbLastLoaded";
+            lbLastLoaded.Size = new Size(249, 144);
+            lbLastLoaded.TabIndex = 10;
+            lbLastLoaded.MouseDown += new MouseEventHandler(lbLastLoaded_MouseDown);
             // cmLastLoaded
             cmLastLoaded.Items.AddRange(new ToolStripItem[] {tsiPlay, tsiOpenFolder});
             cmLastLoaded.Name = "cmLastLoaded";
@@ -1062,14 +1062,14 @@ namespace LastSharp.Forms {
 
                 // The designer seeds the list with a single "---" line. It is removed once, before
                 // the first real entry is inserted.
-                if (lblLastLoaded.Items.Count == 1 && lblLastLoaded.Items[0].ToString() == "---")
-                    lblLastLoaded.Items.RemoveAt(0);
+                if (lbLastLoaded.Items.Count == 1 && lbLastLoaded.Items[0].ToString() == "---")
+                    lbLastLoaded.Items.RemoveAt(0);
 
                 var fsize = new FileInfo(tr.Path).Length;
 
                 // The newest entry goes on top, which is the order tsiPlay_Click and
                 // tsiOpenFolder_Click rely on.
-                lblLastLoaded.Items.Insert(0, "[" + DateTime.Now.ToShortTimeString() + "] " + tr.Artist + " - " + tr.Title + " (" + Utilities.CreateNiceFileSize(fsize) + ")");
+                lbLastLoaded.Items.Insert(0, "[" + DateTime.Now.ToShortTimeString() + "] " + tr.Artist + " - " + tr.Title + " (" + Utilities.CreateNiceFileSize(fsize) + ")");
             }
 
             // With both auto-continue and playlist reload switched on, a download error is
@@ -2187,36 +2187,36 @@ namespace LastSharp.Forms {
         }
 
         private void cmLastLoaded_Opening(object sender, CancelEventArgs e) {
-            if (lblLastLoaded.SelectedIndices.Count == 0 || LastLoaded.Length == 0) {
+            if (lbLastLoaded.SelectedIndices.Count == 0 || LastLoaded.Length == 0) {
                 e.Cancel = true;
                 return;
             }
 
-            var idx = lblLastLoaded.SelectedIndex;
+            var idx = lbLastLoaded.SelectedIndex;
 
             if (idx < 0)
                 e.Cancel = true;
         }
 
-        private void lblLastLoaded_MouseClick(object sender, MouseEventArgs e) {
-            var i = lblLastLoaded.IndexFromPoint(lblLastLoaded.PointToClient(MousePosition));
+        private void lbLastLoaded_MouseDown(object sender, MouseEventArgs e) {
+            var i = lbLastLoaded.IndexFromPoint(lbLastLoaded.PointToClient(MousePosition));
 
             if (i >= 0)
-                lblLastLoaded.SelectedIndex = i;
+                lbLastLoaded.SelectedIndex = i;
             else
-                lblLastLoaded.SelectedIndices.Clear();
+                lbLastLoaded.SelectedIndices.Clear();
         }
 
         private void tsiPlay_Click(object sender, EventArgs e) {
             // LastLoaded is appended to in download order, while the list box inserts new lines at
             // the top. The index is therefore mirrored: with 3 lines, the top line (0) maps to
             // LastLoaded item 2.
-            var tr = LastLoaded.Get(lblLastLoaded.Items.Count - 1 - lblLastLoaded.SelectedIndex);
+            var tr = LastLoaded.Get(lbLastLoaded.Items.Count - 1 - lbLastLoaded.SelectedIndex);
             PlayTrack(tr, false);
         }
 
         private void tsiOpenFolder_Click(object sender, EventArgs e) {
-            var tr = LastLoaded.Get(lblLastLoaded.Items.Count - 1 - lblLastLoaded.SelectedIndex);
+            var tr = LastLoaded.Get(lbLastLoaded.Items.Count - 1 - lbLastLoaded.SelectedIndex);
             var path = tr.Path;
 
             if (File.Exists(path)) {

@@ -119,7 +119,7 @@ namespace LastSharp.Tests {
             Download(0);
             var file = UI.Dir + "music/Alpha/01 - Alpha - Dawn.mp3";
             Assert.Contains("100 100 % Downloading: Alpha - Dawn", shown);
-            Assert.Matches(@"^\[[^\]]+\] Alpha - Dawn \(9\.\d KB\)$", UI.On(Form, () => Get<ListBox>("lblLastLoaded").Items[0].ToString()));
+            Assert.Matches(@"^\[[^\]]+\] Alpha - Dawn \(9\.\d KB\)$", UI.On(Form, () => Get<ListBox>("lbLastLoaded").Items[0].ToString()));
             Assert.Contains("Alpha/01 - Alpha - Dawn.mp3", File.ReadAllText(UI.Dir + "music/LastSharp.m3u"));
             UI.WaitFor(() => File.Exists(UI.Dir + "music/Alpha/cover.jpg"));
             Assert.Equal("-r " + file + "\n", Args(mp3gain));
@@ -177,7 +177,7 @@ namespace LastSharp.Tests {
             var played = "-f " + UI.Dir + "music/Alpha/Alpha - Dawn.mp3\n";
             UI.WaitFor(() => Args(player) == played);
 
-            UI.On(Form, () => Get<ListBox>("lblLastLoaded").SelectedIndex = 0);
+            UI.On(Form, () => Get<ListBox>("lbLastLoaded").SelectedIndex = 0);
             UI.Click(Form, Form, "tsiPlay");
             UI.WaitFor(() => Args(player) == played + played);
             UI.Click(Form, Form, "tsiOpenFolder");

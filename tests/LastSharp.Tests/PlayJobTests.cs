@@ -34,7 +34,7 @@ namespace LastSharp.Tests {
             Download(0);
             UI.WaitFor(() => UI.On(Player, () => Player.PlaylistLength) == 1);
 
-            UI.On(Form, () => Get<ListBox>("lblLastLoaded").SelectedIndex = 0);
+            UI.On(Form, () => Get<ListBox>("lbLastLoaded").SelectedIndex = 0);
             UI.Click(Form, Form, "tsiPlay");
             UI.WaitFor(() => AudioPlayer.PlayerEngine.IsPlaying && UI.On(Player, () => Player.Text) == "Alpha - Dawn");
             Assert.False(UI.On(Player, Player.CurrentTrackIsStream));

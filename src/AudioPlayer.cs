@@ -350,7 +350,7 @@ namespace LastSharp.Forms {
             this.pbVolume.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
             this.pbVolume.TabIndex = 16;
             this.pbVolume.Value = 50;
-            this.pbVolume.Click += new System.EventHandler(this.verticalProgressBar1_Click);
+            this.pbVolume.Click += new System.EventHandler(this.pbVolume_Click);
             // 
             // AudioPlayer
             // 
@@ -494,9 +494,9 @@ namespace LastSharp.Forms {
             if (!AudioPlayerWorking)
                 return -1;
             // A duplicate is not added again. It is selected instead, and its index is returned.
-            int cnt = Contains(tr.IsLocal ? tr.Path : tr.WebUri);
-            if (cnt >= 0) {
-                return lbTracks.SelectedIndex = cnt;
+            int idx = Contains(tr.IsLocal ? tr.Path : tr.WebUri);
+            if (idx >= 0) {
+                return lbTracks.SelectedIndex = idx;
             }
             Tracks.Add(tr);
             // The list row is added through Invoke because tracks may be added from other threads.
@@ -520,9 +520,9 @@ namespace LastSharp.Forms {
             if (!File.Exists(f)) {
                 return -1;
             }
-            int cnt = Contains(f);
-            if (cnt >= 0) {
-                return lbTracks.SelectedIndex = cnt;
+            int idx = Contains(f);
+            if (idx >= 0) {
+                return lbTracks.SelectedIndex = idx;
             }
             return AddTrack(new Track(f));
         }
@@ -915,7 +915,7 @@ namespace LastSharp.Forms {
 
         #endregion
 
-        private void verticalProgressBar1_Click(object sender, EventArgs e) {
+        private void pbVolume_Click(object sender, EventArgs e) {
             Point pos = pbVolume.PointToClient(MousePosition);
             // Y grows downward, so the top of the bar gives 1.0 and the bottom 0.0. On the
             // 46-pixel bar a click at Y = 23 gives 0.5, shown as 50.

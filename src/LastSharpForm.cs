@@ -1018,7 +1018,9 @@ namespace LastSharp.Forms {
 
             if (success) {
                 LastLoaded.Add(tr);
-                MethodInvoker x = () => {
+                // Tagging, normalizing, playing and saving the cover run on a separate thread, so
+                // the UI thread continues at once.
+                new Thread(() => {
                     tr.LastFMGetInfos();
                     tr.SaveID3();
 
@@ -1041,10 +1043,7 @@ namespace LastSharp.Forms {
                             }
                         }
                     }
-                };
-                // Tagging, normalizing, playing and saving the cover run on a separate thread, so
-                // the UI thread continues at once.
-                new Thread(x.Invoke).Start();
+                }).Start();
 
                 if (GlobalSettings.RememberDownloads) {
                     MP3Library.Add(tr);
@@ -1100,18 +1099,16 @@ namespace LastSharp.Forms {
                 if (!GlobalSettings.ContinueDownloading) {
                     if (DialogResult.Yes == MessageBox.Show(LanguageManager.M("Die aktuelle Playlist ist nicht mehr gültig. Soll sie neu geladen werden?"),
                                                             LanguageManager.M("Fehler"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning)) {
-                        MethodInvoker x = () => {
+                        new Thread(() => {
                             opTuneIn();
-                        };
-                        new Thread(x.Invoke).Start();
+                        }).Start();
                     }
                 } else {
                     // opTuneIn runs first, so opContinue sees the freshly loaded playlist.
-                    MethodInvoker x = () => {
+                    new Thread(() => {
                         opTuneIn();
                         opContinue();
-                    };
-                    new Thread(x.Invoke).Start();
+                    }).Start();
                 }
                 return;
             }
@@ -1119,10 +1116,9 @@ namespace LastSharp.Forms {
             // Auto-continue only follows a successful, error-free download. A cancelled download
             // or a failed one that is not a retune stops the chain.
             if (GlobalSettings.ContinueDownloading && success && error == null) {
-                MethodInvoker x = () => {
+                new Thread(() => {
                     opContinue();
-                };
-                new Thread(x.Invoke).Start();
+                }).Start();
             }
         }
 
@@ -1192,9 +1188,7 @@ namespace LastSharp.Forms {
             cbbFilterFile.Items.Clear();
 
             var d = new DirectoryInfo(dir);
-            var Files = d.GetFiles();
-
-            foreach (var file in Files) {
+            foreach (var file in d.GetFiles()) {
                 ComplexFilter.LoadFilterFile(file.FullName);
                 filterFiles.Add(file.FullName);
                 cbbFilterFile.Items.Add(file.Name);
@@ -1368,9 +1362,7 @@ namespace LastSharp.Forms {
                 return;
 
             var d = new DirectoryInfo(dir);
-            var Files = d.GetFiles();
-
-            foreach (var file in Files) {
+            foreach (var file in d.GetFiles()) {
                 // settings.xml is the default file and is not listed as an extra window.
                 if (file.Name == "settings.xml") continue;
 
@@ -1865,9 +1857,7 @@ namespace LastSharp.Forms {
             if (Directory.Exists(tempDir)) {
                 try {
                     var d = new DirectoryInfo(tempDir);
-                    var Files = d.GetFiles();
-
-                    foreach (var file in Files) {
+                    foreach (var file in d.GetFiles()) {
                         File.Delete(file.FullName);
                     }
 
